@@ -30,12 +30,11 @@ static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static Display *display;
 static struct Surface { intptr_t hwnd; Window window; struct Surface *next; } *surfaces;
 
-static Display *Open(void)
+static void Open(void)
 {
     pthread_mutex_lock(&lock);
     if (!display)
         display = XOpenDisplay(NULL);
-    return display;
 }
 
 static void Close(void)
@@ -76,16 +75,16 @@ int SetProcessDpiAwarenessContext(intptr_t value)
 int PostMessage(intptr_t hwnd, int msg, intptr_t wParam, intptr_t lParam)
 {
     XEvent event = { 0 };
-    Display *x = Open();
+    Open();
     event.xclient.type = ClientMessage;
     event.xclient.window = (Window)hwnd;
-    event.xclient.message_type = XInternAtom(x, "_SWF_PostMessageAtom", False);
+    event.xclient.message_type = XInternAtom(display, "_SWF_PostMessageAtom", False);
     event.xclient.format = 32;
     event.xclient.data.l[0] = hwnd;
     event.xclient.data.l[1] = msg;
     event.xclient.data.l[2] = wParam;
     event.xclient.data.l[3] = lParam;
-    Status sent = XSendEvent(x, (Window)hwnd, False, NoEventMask, &event);
+    Status sent = XSendEvent(display, (Window)hwnd, False, NoEventMask, &event);
     Close();
     return sent != 0;
 }

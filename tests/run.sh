@@ -34,8 +34,16 @@ check() {
     if "$@"; then passed=$((passed + 1)); echo "ok: $1"; else failed=$((failed + 1)); echo "FAILED: $1"; fi
 }
 
-# The surface 300 by 200 at 10,20, black inside each edge, with the white root just outside.
-shown=(11,21=0 308,21=0 11,218=0 308,218=0 9,100=255 310,100=255 150,19=255 150,220=255)
+# Starts the program, writes the input to it and polls the screen for the checks.
+shows() {
+    start
+    printf "$1" >&3
+    shift
+    screen "$@"
+    local result=$?
+    stop
+    return $result
+}
 
 handshake() {
     start
@@ -45,24 +53,14 @@ handshake() {
     return $result
 }
 
-layout() {
-    start
-    echo 10,20,300,200,1 >&3
-    screen "${shown[@]}"
-    local result=$?
-    stop
-    return $result
-}
+# The surface 300 by 200 at 10,20, black inside each edge, with the white root just outside.
+layout() { shows '10,20,300,200,1\n' 11,21=0 308,21=0 11,218=0 308,218=0 9,100=255 310,100=255 150,19=255 150,220=255; }
 
 # A rectangle, an ellipse, a rounded rectangle and a play triangle, then a partial group of seven.
 # Each hole is white at its centre; the ellipse's and the rounded rectangle's corners stay black.
 holes() {
-    start
-    echo 10,20,300,200,1,10,10,60,60,0,0,0,0,100,10,160,60,1,0,0,0,10,100,60,150,5,20,20,0,100,100,160,160,2,0,0,0,200,100,260,160,0,0,0 >&3
-    screen 45,55=255 140,55=255 45,145=255 142,150=255 90,55=0 111,31=0 21,121=0 240,150=0
-    local result=$?
-    stop
-    return $result
+    shows '10,20,300,200,1,10,10,60,60,0,0,0,0,100,10,160,60,1,0,0,0,10,100,60,150,5,20,20,0,100,100,160,160,2,0,0,0,200,100,260,160,0,0,0\n' \
+        45,55=255 140,55=255 45,145=255 142,150=255 90,55=0 111,31=0 21,121=0 240,150=0
 }
 
 # Visible 0, a malformed line and a line of fewer than five values each hide a shown surface.
@@ -79,14 +77,8 @@ hide() {
     return $result
 }
 
-burst() {
-    start
-    printf '10,20,300,200,1\n400,300,200,100,1\n' >&3
-    screen 450,350=0 160,120=255
-    local result=$?
-    stop
-    return $result
-}
+# Two layouts written at once: the second shows.
+burst() { shows '10,20,300,200,1\n400,300,200,100,1\n' 450,350=0 160,120=255; }
 
 close() {
     start
